@@ -1,0 +1,9 @@
+namespace SOLROREL
+{
+    /// <summary>
+    /// An empty class with no members.
+    /// </summary>
+    public class Class1
+    {
+    }
+}
