@@ -19,7 +19,8 @@ namespace SOLROREL.Physics
     public enum ClearFlag
     {
         EndOfFrame,
-        NextPackage
+        NextPackage,
+        Once
     }
 
     public interface IJumpable

@@ -584,6 +584,7 @@ namespace SOLROREL.Physics
 			foreach ( var coFState in coMoveHistory.Values )
 			{
 				coFState.ClearForceInfos( ClearFlag.EndOfFrame );
+				coFState.ClearForceInfos( ClearFlag.Once );
 				coFState.ClearExecuted();
 			}
 		}
