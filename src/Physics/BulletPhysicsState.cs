@@ -258,7 +258,7 @@ namespace SOLROREL.Physics
 
                 Quaternion from_lerpquat;
                 // The angular velocities become axis-angle rotations so they can be slerped, then
-                // turn back into axis * angle.
+                // turn back into axis * angle, the angle in radians.
                 QuaternionHelper.RotationAxis(ref axis_from, magnitude_from, out from_lerpquat);
 
                 Quaternion to_lerpquat;
@@ -268,7 +268,7 @@ namespace SOLROREL.Physics
                 Vector3 resultAxis;
                 float resultAngle;
                 lerpqutt.ToAngleAxis(out resultAngle, out resultAxis);
-                targetAngularVelocity = resultAxis * resultAngle;
+                targetAngularVelocity = resultAxis * resultAngle * Mathf.Deg2Rad;
 
             }
             else
@@ -284,8 +284,7 @@ namespace SOLROREL.Physics
                 var passedSecs = frameDeltaTime * (frameIndex - from.clientIndex);
                 targetPosition = from.position + from.linearVelocity * passedSecs;
                 Quaternion rotPredict;
-                float deltaMagnitude = targetAngularVelocity.magnitude;
-                targetAngularVelocity.Normalize();
+                float deltaMagnitude = targetAngularVelocity.magnitude * passedSecs;
                 QuaternionHelper.RotationAxis(ref targetAngularVelocity, deltaMagnitude, out rotPredict);
                 targetRotation = from.rotation * rotPredict;
             }
