@@ -137,7 +137,6 @@ namespace UnityEngine.Networking
     public class PlayerController
     {
         public GameObject gameObject;
-        public short playerControllerId;
     }
 
     public struct NetworkInstanceId
@@ -211,7 +210,7 @@ namespace UnityEngine.Networking
                 return false;
             }
             identity.connectionToClient = conn;
-            conn.playerControllers.Add(new PlayerController { gameObject = player, playerControllerId = playerControllerId });
+            conn.playerControllers.Add(new PlayerController { gameObject = player });
             return true;
         }
 
