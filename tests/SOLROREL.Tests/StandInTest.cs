@@ -78,7 +78,7 @@ namespace SOLROREL.Tests
 
     public class TestManager : SingleNetworkManager
     {
-        public List<string> humans;
+        public List<string> humans = new List<string> { "p1" };
         public List<string> logins = new List<string>();
 
         public bool resourceComplete { set { bResourceComplete = value; } }
@@ -105,6 +105,7 @@ namespace SOLROREL.Tests
         protected static readonly Vector3 spawnPoint = new Vector3(2f, 0f, 3f);
         protected TestManager manager;
         protected WorldSimulatorBase world;
+        protected ClientPlayerFrameState playerState;
 
         protected StandInTest()
         {
@@ -165,7 +166,7 @@ namespace SOLROREL.Tests
             go.AddComponent<NetworkIdentity>();
             T body = go.AddComponent<T>();
             body.id = id;
-            world.AddCollisionObject(go.GetComponent<Rigidbody>());
+            playerState = world.AddCollisionObject(go.GetComponent<Rigidbody>()) ?? playerState;
             return body;
         }
 
@@ -175,6 +176,25 @@ namespace SOLROREL.Tests
             {
                 Engine.Step();
             }
+        }
+
+        /// <summary>
+        /// What the stand-in's log printed while run ran.
+        /// </summary>
+        protected static string Log(Action run)
+        {
+            System.IO.TextWriter console = Console.Out;
+            System.IO.StringWriter log = new System.IO.StringWriter();
+            Console.SetOut(log);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return log.ToString();
         }
 
         protected static T Find<T>()
