@@ -64,10 +64,6 @@ namespace UnityEngine
         /// <summary>
         /// A new GameObject is a root of the active scene; Engine.CreatePrefab makes one outside it.
         /// </summary>
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, true)
         {
         }
@@ -84,7 +80,7 @@ namespace UnityEngine
             }
         }
 
-        public bool activeInHierarchy
+        internal bool activeInHierarchy
         {
             get { return activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
@@ -175,8 +171,8 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
-        public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
+        public string tag { get { return gameObject.tag; } }
+        public override string name { get { return gameObject.name; } }
 
         public T GetComponent<T>()
         {
@@ -240,7 +236,7 @@ namespace UnityEngine
         readonly List<Transform> children = new List<Transform>();
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; }
-        public Transform parent { get; private set; }
+        internal Transform parent { get; private set; }
 
         internal Transform()
         {
@@ -249,7 +245,7 @@ namespace UnityEngine
 
         public int childCount { get { return children.Count; } }
 
-        public Transform root { get { return parent == null ? this : parent.root; } }
+        internal Transform root { get { return parent == null ? this : parent.root; } }
 
         public Transform GetChild(int index)
         {
