@@ -72,16 +72,6 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>
-        /// Steps for the given game time, or until Application.Quit.
-        /// </summary>
-        public static void Run(float seconds)
-        {
-            for (int i = Mathf.RoundToInt(seconds / Time.fixedDeltaTime); i > 0 && Step(); i--)
-            {
-            }
-        }
-
-        /// <summary>
         /// Destroys every scene object and resets time, physics and the network.
         /// </summary>
         public static void Reset()

@@ -13,7 +13,7 @@ namespace UnityEngine.Networking
         public int networkPort = 7777;
         public NetworkClient client;
 
-        public static NetworkManager singleton;
+        internal static NetworkManager singleton;
 
         /// <summary>
         /// The server's connections that have a player.

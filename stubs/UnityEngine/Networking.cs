@@ -78,9 +78,8 @@ namespace UnityEngine.Networking
 
     public class NetworkMessage
     {
-        public short msgType;
         public NetworkConnection conn;
-        public NetworkReader reader;
+        internal NetworkReader reader;
 
         public TMsg ReadMessage<TMsg>() where TMsg : MessageBase, new()
         {
@@ -117,7 +116,7 @@ namespace UnityEngine.Networking
                 NetworkMessageDelegate handler;
                 if (to.isConnected && to.handlers.TryGetValue(msgType, out handler))
                 {
-                    handler(new NetworkMessage { msgType = msgType, conn = to, reader = new NetworkReader(bytes) });
+                    handler(new NetworkMessage { conn = to, reader = new NetworkReader(bytes) });
                 }
             });
             return true;

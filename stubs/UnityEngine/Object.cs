@@ -59,7 +59,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         public Transform transform { get; private set; }
         public string tag = "Untagged";
-        public bool activeSelf { get; private set; }
+        internal bool activeSelf { get; private set; }
 
         /// <summary>
         /// A new GameObject is a root of the active scene; Engine.CreatePrefab makes one outside it.
@@ -210,15 +210,11 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
+    public sealed class WaitForEndOfFrame
     {
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
 

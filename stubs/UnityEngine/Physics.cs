@@ -19,7 +19,6 @@ namespace UnityEngine
         public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float mass = 1f;
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
@@ -39,11 +38,11 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Spends the accumulated forces on the velocities, then moves and turns the body.
+        /// Spends the accumulated forces on the velocities (the mass is 1), then moves and turns the body.
         /// </summary>
         internal void Simulate(float step)
         {
-            velocity += force / mass * step + impulse / mass;
+            velocity += force * step + impulse;
             angularVelocity += torque * step;
             force = impulse = torque = Vector3.zero;
             position += velocity * step;

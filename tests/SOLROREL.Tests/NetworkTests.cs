@@ -111,9 +111,9 @@ namespace SOLROREL.Tests
             Assert.Equal("p1", player.GetAvatarID());
             Assert.NotEqual(0u, player.GetComponent<NetworkIdentity>().netId.Value);
 
-            Engine.Run(delay - 0.1f);
+            Steps(Mathf.RoundToInt((delay - 0.1f) / Time.fixedDeltaTime));
             Assert.False(Find<TestRule>().started);
-            Engine.Run(0.2f);
+            Steps(10);
             Assert.True(Find<TestRule>().started);
         }
 
