@@ -382,7 +382,6 @@ namespace SOLROREL.Network
                 }
                 if (finishCounter == targetPingCount)
                 {
-                    isDone = true;
                     _averagePingTime = 0;
                     foreach (var phc in hostPingList)
                     {
@@ -394,6 +393,7 @@ namespace SOLROREL.Network
                     // Integer average over all pings, timeouts included. For example, 20, 30 and
                     // 2000 give 683.
                     _averagePingTime = _averagePingTime / hostPingList.Count;
+                    isDone = true;
                     return;
                 }
 
@@ -464,7 +464,11 @@ namespace SOLROREL.Network
             }
 
             int start = System.Environment.TickCount;
-            if (client.SendTo(packet, size, System.Net.Sockets.SocketFlags.None, epServer) == -1)
+            // A send or receive that fails or times out throws; it counts as -1.
+            int sent = -1;
+            try { sent = client.SendTo(packet, size, System.Net.Sockets.SocketFlags.None, epServer); }
+            catch (SocketException) { }
+            if (sent == -1)
             {
                 client.Close();
                 return TIMEOUTMS;
@@ -479,7 +483,8 @@ namespace SOLROREL.Network
             EndPoint eps = new System.Net.IPEndPoint(IPAddress.Any, 0);
             while (!bQuit)
             {
-                receiveByte = client.ReceiveFrom(buffer, receiveSize, SocketFlags.None, ref eps);
+                try { receiveByte = client.ReceiveFrom(buffer, receiveSize, SocketFlags.None, ref eps); }
+                catch (SocketException) { receiveByte = -1; }
                 elapse = System.Environment.TickCount - start;
                 if (receiveByte == -1)
                 {

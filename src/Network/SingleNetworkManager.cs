@@ -633,6 +633,7 @@ namespace SOLROREL.Network
             {
                 session.bPlayerControlling = true;
                 session.conn = conn;
+                playerConnectionIDSimulatorIDMap[conn.connectionId] = session.worldSimulatorID;
                 foundGo = session.spawnedAvatar;
             }
             else

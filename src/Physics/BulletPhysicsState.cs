@@ -221,6 +221,8 @@ namespace SOLROREL.Physics
 		    if (stateOwner != null)
 			    Record(stateOwner, false);
 	    }
+
+	    public BulletPhysicsState Clone() { return (BulletPhysicsState)MemberwiseClone(); }
 	
 	    /// <summary>
 	    /// Returns false when there is no state to apply. There are three cases: an exact hit on

@@ -273,9 +273,10 @@ namespace SOLROREL.Physics
             if (HasInterpStarted())
             {
                 // More than one whole segment behind the end time means playback has stalled, so
-                // it jumps back to the latest buffered context.
+                // it jumps back to the latest buffered context, holding still until history refills.
                 if (currentInterpTime > currentInterpEndTime + visualInterpTotalTime)
                 {
+                    if (!IsMoveHistoryBufferEnough()) { return; }
                     UnityEngine.Debug.Log(String.Format("sic in when lag enough, {0} , {1}, {2}, {3}, {4}, {5} ", Time.fixedDeltaTime, Time.fixedTime,
                     currentInterpTime, currentInterpEndTime, authenticMoveHistory[authenticMoveHistory.Count - 1].frameTime,
                     RealGameObj.GetComponent<NetworkIdentity>().netId.ToString()));

@@ -173,9 +173,9 @@ namespace SOLROREL.Physics
         public void GenerateObjectStateInfo(bool bNeedForceInfo, int selfID, int otherID, int targetClientIndex, out ObjectStateInfo state)
         {
             state = new ObjectStateInfo();
-            // Sends the newest client move, overwriting its clientIndex with the target index. The
-            // change affects the stored entry itself, not a copy. Throws if clientMoves is empty.
-            state.PhysicsState = clientMoves[clientMoves.Count - 1];
+            // Sends a copy of the newest client move stamped with the target index, so the stored
+            // entry keeps its own. Throws if clientMoves is empty.
+            state.PhysicsState = clientMoves[clientMoves.Count - 1].Clone();
             state.PhysicsState.clientIndex = targetClientIndex;
             if (bNeedForceInfo)
             {

@@ -27,15 +27,14 @@ namespace SOLROREL.Physics
 
         public static Vector3 Axis(this Quaternion value)
         {
-            // This is 1/w², not the length of the axis part. Values below 1e-5 fall back to the x
-            // axis.
-            float length = 1.0f / (value.w * value.w);
+            // The length of the axis part. Values below 1e-5 fall back to the x axis.
+            float length = (float)System.Math.Sqrt(value.x * value.x + value.y * value.y + value.z * value.z);
             if (length < 1e-5f)
             {
                 return Vector3.right;
             }
 
-            return new Vector3(value.x * length, value.y * length, value.z * length);
+            return new Vector3(value.x / length, value.y / length, value.z / length);
         }
     }
 }

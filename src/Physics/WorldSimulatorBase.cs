@@ -83,6 +83,10 @@ namespace SOLROREL.Physics
 		protected virtual void OnDestroy()
 		{
 			WSBInstance = null;
+			if ( SingleNetworkManager.SNMInstance != null )
+			{
+				SingleNetworkManager.SNMInstance.onPlayerConnectOrDisconnect -= ResetPlayerState;
+			}
 		}
 
 		public delegate void OnWorldLateUpdate();

@@ -25,9 +25,11 @@ namespace SOLROREL.Tests
         }
 
         [Fact]
-        public void PingAveragesLoopbackAndGivesMinusOneForANonAddress()
+        public void PingAveragesLoopbackTimesOutASilentHostAndGivesMinusOneForANonAddress()
         {
             Assert.True(Finished(Ping.NewPing("127.0.0.1", 2)).averagePingTime >= 0);
+            // A documentation address (RFC 5737) that no host answers.
+            Assert.Equal(1000, Finished(Ping.NewPing("203.0.113.1", 1)).averagePingTime);
             Assert.Equal(-1, Finished(Ping.NewPing("not an address", 1)).averagePingTime);
         }
 
@@ -134,6 +136,7 @@ namespace SOLROREL.Tests
             Assert.Same(player.gameObject, conn.playerControllers[0].gameObject);
             Assert.Equal(1, manager.numPlayers);
             Assert.Equal(1, connectOrDisconnect);
+            Assert.Equal(-1, manager.GetWorldSimulatorIDByNetID(conn.connectionId));
 
             manager.StopClient();
             Assert.True(finished);

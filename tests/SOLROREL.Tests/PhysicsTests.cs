@@ -213,6 +213,12 @@ namespace SOLROREL.Tests
             Assert.Equal(Vector3.up, force.CachedForce);
             Assert.Equal(ExecuteFlag.RunLocal, force.ExeType);
             Assert.Equal(ClearFlag.Once, force.ClearType);
+
+            CollisionObjectFrameState stored = new CollisionObjectFrameState(player.GetComponent<Rigidbody>());
+            stored.OnClientSimulatePhysics(false);
+            stored.GenerateObjectStateInfo(false, 1, 100, 999, out crate);
+            Assert.Equal(999, crate.PhysicsState.clientIndex);
+            Assert.Equal(world.clientGameFrameIndex, stored.GetLastState().clientIndex);
         }
 
         [Fact]
@@ -281,6 +287,8 @@ namespace SOLROREL.Tests
             rb.rotation.ToAngleAxis(out angle, out axis);
             Assert.Equal(0.2f, angle * Mathf.Deg2Rad, 4);
             Near(Vector3.up, axis);
+            Near(Vector3.up, Quaternion.AngleAxis(90f, Vector3.up).Axis());
+            Near(Vector3.right, Quaternion.identity.Axis());
 
             Vector3 pos = Vector3.zero, vel = Vector3.zero, angular = Vector3.zero;
             Quaternion rot = Quaternion.identity;
@@ -381,6 +389,18 @@ namespace SOLROREL.Tests
             body.transform.position = new Vector3(0f, 9f, 0f);
             body.visual.ResetToTarget(body.transform);
             Assert.Equal(body.transform.position, body.visual.transform.position);
+
+            // States stop coming until the history is trimmed, then a frame hitches longer than a
+            // segment: the visuals hold still.
+            Transform slow = twin.visual.transform;
+            body.visual = twin.visual = null;
+            Steps(20);
+            Vector3 held = slow.position;
+            Time.fixedDeltaTime = 0.5f;
+            string log = Log(() => Steps(1));
+            Time.fixedDeltaTime = 0.02f;
+            Assert.DoesNotContain("Error", log);
+            Assert.Equal(held, slow.position);
         }
 
         [Fact]
