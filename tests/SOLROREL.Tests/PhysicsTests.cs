@@ -302,6 +302,7 @@ namespace SOLROREL.Tests
             Near(new Vector3(0.1f, 0f, 0f), rb.position);
             Assert.Equal(7, body.jumpState);
         }
+
         [Fact]
         public void QuantizationCoversItsRangeAndRoundTripsWithinHalfAStep()
         {
