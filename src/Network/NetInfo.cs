@@ -10,7 +10,7 @@ namespace SOLROREL.Network
 {
     public class LoginMsg : MessageBase
     {
-        static public short MsgId = 10000;
+        static public short MsgId = (short)MessageID.LoginMsg;
         public string account;
         public override void Deserialize(NetworkReader reader)
         {

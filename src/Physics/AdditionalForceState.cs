@@ -66,8 +66,7 @@ namespace SOLROREL.Physics
             bExecuted = true;
             if ((this.ExeType & ExecuteFlag.RunLocal) == ExecuteFlag.RunLocal)
             {
-                // A ForceType of 0 is applied as an impulse.
-                if ((int)this.ForceType == 0)
+                if (this.ForceType == ForceFlag.Impluse)
                     bRigidBody.AddForce(CachedForce, ForceMode.Impulse);
                 else if (this.ForceType == ForceFlag.Force)
                     bRigidBody.AddForce(CachedForce);

@@ -41,7 +41,7 @@ namespace SOLROREL.Physics
         /// <summary>
         /// time taken for visual lerp completion
         /// </summary>
-        float visualInterpTotalTime = 0.1f;
+        float visualInterpTotalTime = standardVisualInterpTotalTime;
 
         /// <summary>
         /// current interp start time from game start

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine.Networking;
+using SOLROREL.Network;
 
 namespace SOLROREL.Physics
 {
@@ -47,7 +48,7 @@ namespace SOLROREL.Physics
         /// <summary>
         /// Message type id; both ends must register the same value.
         /// </summary>
-        public static short MsgId = 10001;
+        public static short MsgId = (short)MessageID.ObjectStateMsg;
         public Dictionary<int, ObjectStateInfo> coStates = new Dictionary<int, ObjectStateInfo>();
 
         public override void Deserialize(NetworkReader reader)
