@@ -662,7 +662,7 @@ namespace SOLROREL.Network
             return string.Empty;
         }
 
-        private PlayerAvatarSession GetPlayerNetIDByConnection(NetworkConnection connection)
+        private PlayerAvatarSession GetPlayerSessionByConnection(NetworkConnection connection)
         {
             foreach (PlayerAvatarSession session in spawnedPlayerIDAvatarMap.Values)
             {
@@ -677,7 +677,7 @@ namespace SOLROREL.Network
         public override void OnServerDisconnect(NetworkConnection conn)
         {
             string userId = GetUserIDByConnnection(conn);
-            PlayerAvatarSession session = GetPlayerNetIDByConnection(conn);
+            PlayerAvatarSession session = GetPlayerSessionByConnection(conn);
             if (session != null)
             {
                 session.bPlayerControlling = false;
