@@ -154,7 +154,6 @@ namespace SOLROREL.Network
             int counter = 0;
             while (size > 0)
             {
-                ushort val = buffer[counter];
                 cksum += buffer[counter];
                 counter += 1;
                 size -= 1;
@@ -203,11 +202,7 @@ namespace SOLROREL.Network
                 IAsyncResult result = callback.BeginInvoke(host, null, null);
                 // Wait for arrival    
                 if (result.AsyncWaitHandle.WaitOne(timeout, false))
-                {
-                    var hostObj = callback.EndInvoke(result);
-
-                    return hostObj;
-                }
+                    return callback.EndInvoke(result);
                 return null;
             }
             catch (Exception)
@@ -530,20 +525,16 @@ namespace SOLROREL.Network
             byte[] icmp_pkt_buffer = new byte[PacketSize];
 
 
-            int Index = 0;
             // Serialize the struct.    
-            Index = Serialize(packet, icmp_pkt_buffer, PacketSize, PingData);
+            int Index = Serialize(packet, icmp_pkt_buffer, PacketSize, PingData);
             // Get the error.    
             if (Index == -1)
                 return null;
 
 
-            // double for convenice.    
-            double double_length = Convert.ToDouble(Index);
             // Convert to 16 bit.    
             // This is equal to (32 / 2) = 16.    
             // packet len: 32 bit -> 16 bit.    
-            Math.Ceiling(double_length / 2);
             // array size: 16 bit.    
             int ArraySize = Index / 2;
             // 32 bytes become 16 ushorts for the checksum.

@@ -42,7 +42,7 @@ namespace SOLROREL.Physics
 	    public static byte FloatToShort_Quaternion(float inQuat)
 	    {
 		    // Maps a component in -1..1 onto 0..255, a step of 2/255 (about 0.0078) per component.
-		    return (byte)System.Math.Round(((float)byte.MaxValue * (inQuat + 1.0f) / 2.0f));
+		    return (byte)System.Math.Round(byte.MaxValue * (inQuat + 1.0f) / 2.0f);
 	    }
 	    public static float ShortToFloat_Quaternion(byte inByteQuat)
 	    {
@@ -248,7 +248,7 @@ namespace SOLROREL.Physics
 		    {
                 // This is the fraction of the way from from to to. For example, from=10, to=14 and
                 // frameIndex=12 give 0.5.
-                var lerp = (float)(frameIndex - from.clientIndex) / (float)(to.clientIndex - from.clientIndex);
+                var lerp = (float)(frameIndex - from.clientIndex) / (to.clientIndex - from.clientIndex);
                 targetPosition = Vector3.Lerp(from.position, to.position, lerp);
                 targetRotation = Quaternion.Slerp(from.rotation, to.rotation, lerp);
 

@@ -165,8 +165,6 @@ namespace SOLROREL.Physics
             if (bTestMode) { return; }
 
             MoveHistory newMH = null;
-            Vector3 newPos = pos;
-            Quaternion newRot = rot;
 
             // Finds the entry with this frame index, or inserts a new one between its neighbours
             // to keep the list sorted. Otherwise a new entry is appended at the end.
@@ -193,7 +191,7 @@ namespace SOLROREL.Physics
                 authenticMoveHistory.Add(newMH);
             }
 
-            newMH.pos = newPos; newMH.rot = newRot;
+            newMH.pos = pos; newMH.rot = rot;
             newMH.clientIndex = frameIndex;
             // frameTime comes from the frame index, e.g. frame 50 at a 0.02 s step gives 1.0 s. It
             // is not the time the state arrived.
@@ -222,8 +220,7 @@ namespace SOLROREL.Physics
         /// get debug output string (for print debug)
         /// </summary>
         private string GetDebugString() { 
-            string debugLog = "";
-            debugLog = "ClientSimualtor:" + authenticMoveHistory.Count.ToString() + "pos:" + this.transform.position.ToString();
+            string debugLog = "ClientSimualtor:" + authenticMoveHistory.Count.ToString() + "pos:" + this.transform.position.ToString();
             debugLog += "ict:" + currentInterpTime.ToString() + "iet:" + currentInterpEndTime.ToString() 
             + "endFrame:" + authenticMoveHistory[authenticMoveHistory.Count - 1].frameTime;
             return debugLog;
@@ -373,7 +370,7 @@ namespace SOLROREL.Physics
             // this is floor(4 / 0.02) = 200.
             int cycleFrameCount = Mathf.FloorToInt(360.0f / testAngularSpeed / Time.fixedDeltaTime);
 
-            float frameAngle = (float)(frameCount % cycleFrameCount) / (float)cycleFrameCount * 2.0f * 3.14f;
+            float frameAngle = (float)(frameCount % cycleFrameCount) / cycleFrameCount * 2.0f * 3.14f;
             // The radius swings between 0 and 20 twice per loop.
             float radius = 10.0f + Mathf.Cos(frameAngle * 2.0f) * 10.0f;
             pos.x = Mathf.Cos(frameAngle) * radius;
@@ -384,7 +381,7 @@ namespace SOLROREL.Physics
         private void GenerateStraightLineTrajectory(int frameCount, ref Vector3 pos, ref Quaternion rot) 
         {
             int cycleFrameCount = Mathf.FloorToInt(360.0f / testAngularSpeed / Time.fixedDeltaTime);
-            float percent = (float)(frameCount % cycleFrameCount) / (float)cycleFrameCount;
+            float percent = (float)(frameCount % cycleFrameCount) / cycleFrameCount;
 
             pos.x = percent * 20.0f; pos.z = percent * 20.0f; 
             rot = Quaternion.AngleAxis(percent * 360.0f, Vector3.up);

@@ -90,9 +90,7 @@ namespace SOLROREL.Physics
         }
 
         private IWorldStepSimulator GetObjectProxy() {
-            IWorldStepSimulator retSimulator = rigidBody.GetComponent<IWorldStepSimulator>();
-            if (retSimulator != null) { return retSimulator; }
-            return null;
+            return rigidBody.GetComponent<IWorldStepSimulator>();
         }
 
         #endregion

@@ -702,10 +702,8 @@ namespace SOLROREL.Physics
 			}
 
 			ConditionalAllocNeighbours();
-			int hitCount = 0;
-
 			// The axis-aligned world bounds of the collider are used, so its rotation is ignored.
-			hitCount = UnityEngine.Physics.OverlapBoxNonAlloc( testPos, selfCollider.bounds.extents, neighbours );
+			int hitCount = UnityEngine.Physics.OverlapBoxNonAlloc( testPos, selfCollider.bounds.extents, neighbours );
 			for ( int i = 0; i < hitCount; i++ )
 			{
 				Collider other = neighbours[i];
