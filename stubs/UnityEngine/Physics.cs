@@ -116,7 +116,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// No job reaches a box cast; it hits nothing.
+        /// Collisions are left out, so a box cast hits nothing.
         /// </summary>
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance)
         {
