@@ -66,14 +66,11 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Its bounds follow the transform's position; rotation and scale are not applied.
+    /// A unit box at the transform's position; rotation and scale are not applied.
     /// </summary>
     public class BoxCollider : Collider
     {
-        public Vector3 center;
-        public Vector3 size = new Vector3(1f, 1f, 1f);
-
-        public override Bounds bounds { get { return new Bounds(transform.position + center, size); } }
+        public override Bounds bounds { get { return new Bounds(transform.position, new Vector3(1f, 1f, 1f)); } }
     }
 
     public static class Physics
